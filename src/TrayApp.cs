@@ -113,7 +113,8 @@ namespace OBSDeck {
             quitWait = ThreadPool.RegisterWaitForSingleObject(quit,
                 delegate { Ui(delegate { Quit(); }); }, null, -1, false);
 
-            StartServer();
+            // Started from the message loop, so a Quit for a missing server ends Application.Run.
+            Ui(StartServer);
         }
 
         // --- 자식 프로세스 ---
