@@ -23,6 +23,8 @@ namespace OBSDeck.Tests
         static readonly string[] Pages = { "qr.html", "remote.html?mode=pc", "plugins.html", "settings.html" };
         public readonly string Root, AppDir, DataDir;
         public readonly int Port;
+        /// <summary>What OBSDECK_DATA_DIR is set to at Start; null leaves it unset.</summary>
+        public string DataVariable;
         public Inside App;
         AppDomain domain;
 
@@ -33,6 +35,7 @@ namespace OBSDeck.Tests
             DataDir = Path.Combine(Root, "data");
             Copy(Bin, AppDir);
             Directory.CreateDirectory(DataDir);
+            DataVariable = DataDir;
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             Port = ((IPEndPoint)l.LocalEndpoint).Port;
@@ -55,7 +58,7 @@ namespace OBSDeck.Tests
         /// main false, as Program joins it (a TrayApp run by Application.Run), so its menu can be used.</summary>
         public Deck Start(bool main, params string[] args)
         {
-            if (DataDir != null) Environment.SetEnvironmentVariable("OBSDECK_DATA_DIR", DataDir);
+            Environment.SetEnvironmentVariable("OBSDECK_DATA_DIR", DataVariable);
             Environment.CurrentDirectory = Path.Combine(Root, "cwd");
             domain = AppDomain.CreateDomain(Path.GetFileName(Root), null, new AppDomainSetup { ApplicationBase = AppDir });
             App = (Inside)domain.CreateInstanceAndUnwrap(typeof(Inside).Assembly.FullName, typeof(Inside).FullName);
@@ -70,6 +73,7 @@ namespace OBSDeck.Tests
         }
 
         public string Log { get { return Data(Path.Combine("logs", "server.log")); } }
+        public int Count(string text) { return Log.Split(new[] { text }, StringSplitOptions.None).Length - 1; }
         public string Opened { get { var p = Path.Combine(Root, "pages"); return File.Exists(p) ? File.ReadAllText(p) : ""; } }
 
         public string Get(string route)
@@ -112,6 +116,7 @@ namespace OBSDeck.Tests
         SynchronizationContext ui;
         Thread thread;
         int exitCode = -1;
+        bool trayVisible = true;
 
         public void Run(bool main, string[] args)
         {
@@ -129,7 +134,11 @@ namespace OBSDeck.Tests
                 tray.BalloonTipShown += delegate { balloons.Add(tray.BalloonTipTitle + ": " + tray.BalloonTipText); };
                 ui = SynchronizationContext.Current;
                 started.Set();
-                Application.Run(app);
+                using (app)
+                {
+                    Application.Run(app);
+                    trayVisible = tray.Visible;
+                }
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
@@ -155,7 +164,8 @@ namespace OBSDeck.Tests
         }
         public int ExitCode { get { return exitCode; } }
         public string Tooltip { get { return On(() => tray.Text); } }
-        public bool TrayVisible { get { return On(() => tray.Visible); } }
+        /// <summary>Whether the tray icon was still shown when the message loop ended.</summary>
+        public bool TrayVisible { get { return trayVisible; } }
         public string Balloons { get { return On(() => string.Join("\n", balloons)); } }
 
         public string Menu
@@ -214,8 +224,6 @@ namespace OBSDeck.Tests
             ui.Send(delegate { r = f(); }, null);
             return r;
         }
-
-        bool On(Func<bool> f) { return On(() => f().ToString()) == "True"; }
 
         public override object InitializeLifetimeService() { return null; }
     }
