@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -81,12 +82,12 @@ namespace OBSDeck.Tests
             using (var web = new WebClient()) return web.DownloadString("http://localhost:" + Port + "/" + route);
         }
 
-        public static void Until(Func<bool> done, int ms = 20000)
+        public static void Until(Func<bool> done, [CallerLineNumber] int line = 0)
         {
             var sw = Stopwatch.StartNew();
             while (!done())
             {
-                Assert.True(sw.ElapsedMilliseconds < ms, "timed out");
+                Assert.True(sw.ElapsedMilliseconds < 20000, "timed out at line " + line);
                 Thread.Sleep(100);
             }
         }
@@ -184,7 +185,7 @@ namespace OBSDeck.Tests
 
         public void Click(string item)
         {
-            On(delegate { ((ToolStripItem)typeof(TrayApp).GetField(item, Private).GetValue(app)).PerformClick(); return ""; });
+            ui.Post(delegate { ((ToolStripItem)typeof(TrayApp).GetField(item, Private).GetValue(app)).PerformClick(); }, null);
         }
 
         public void BalloonClick() { Raise("OnBalloonTipClicked"); }
@@ -192,7 +193,7 @@ namespace OBSDeck.Tests
 
         void Raise(string method)
         {
-            On(delegate { typeof(NotifyIcon).GetMethod(method, Private).Invoke(tray, new object[] { EventArgs.Empty }); return ""; });
+            ui.Post(delegate { typeof(NotifyIcon).GetMethod(method, Private).Invoke(tray, new object[] { EventArgs.Empty }); }, null);
         }
 
         /// <summary>Waits for the launcher's message box, answers it with OK or Cancel and returns its text.</summary>

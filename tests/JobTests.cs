@@ -171,5 +171,150 @@ namespace OBSDeck.Tests
                 Deck.Until(() => d.Opened == "settings.html\n");
             }
         }
+        [Fact]
+        public void AnUpdateIsOfferedConfirmedAndItsInstallerRun()
+        {
+            var d = new Deck();
+            var setup = Path.Combine(d.Root, "setup.sh");
+            Deck.Script(setup, "echo \"$*\" >> '" + d.Root + "/setup.args'");
+            File.AppendAllText(Path.Combine(d.DataDir, ".env"), "UPDATE_VERSION=2.0.0\nUPDATE_IMPORTANT=1\nUPDATE_FILE=" + setup + "\n");
+            using (Running(d, false, "--autostart"))
+            {
+                Deck.Until(() => d.App.Balloons == "Important update v2.0.0: Click to install. (Tray menu → Install new version)");
+                Assert.Contains("|Install new version (v2.0.0)|", d.App.Menu);
+                d.App.Click("updateItem");
+                Assert.StartsWith("Install OBS Deck v2.0.0?", d.App.Answer(false));
+                d.App.BalloonClick();
+                Assert.StartsWith("Install OBS Deck v2.0.0?", d.App.Answer(true));
+                Deck.Until(() => File.Exists(Path.Combine(d.Root, "setup.args")));
+                Assert.Equal("/SILENT /SP- /NOCANCEL /NORESTART /UPDATE /LANG=english\n", File.ReadAllText(Path.Combine(d.Root, "setup.args")));
+                Assert.Equal(1, d.Count("command: install-update"));
+                Assert.Contains("Downloading the new version: The installer opens when the download finishes.", d.App.Balloons);
+                Assert.Contains("[launcher] v2.0.0 설치 프로그램 실행", d.Log);
+                Thread.Sleep(1000);
+                Assert.DoesNotContain("install-cancelled", d.Log);
+            }
+        }
+
+        [Fact]
+        public void AnUpdateThatIsNotInstalledIsReportedToTheServer()
+        {
+            var d = new Deck();
+            var setup = Path.Combine(d.Root, "setup.sh");
+            File.AppendAllText(Path.Combine(d.DataDir, ".env"), "UPDATE_VERSION=2.0.0\nUPDATE_FILE=" + setup + "\n");
+            using (Running(d, false, "--autostart"))
+            {
+                // The installer file is missing.
+                d.App.Click("updateItem");
+                d.App.Answer(true);
+                Deck.Until(() => d.Count("command: install-cancelled") == 1);
+                Deck.Until(() => d.App.Balloons.Contains("Couldn't update: The installer file wasn't found.\nNew version v2.0.0: "));
+                // The installer ends with another code than 0.
+                Deck.Script(setup, "exit 1");
+                d.App.Click("updateItem");
+                d.App.Answer(true);
+                Deck.Until(() => d.Count("command: install-cancelled") == 2);
+                Deck.Until(() => d.App.Balloons.Contains("Update not installed: Setup was cancelled or didn't finish. (code 1)"));
+            }
+            // A second "install" while the installer runs is ignored.
+            d = new Deck();
+            Deck.Script(setup = Path.Combine(d.Root, "setup.sh"), "echo run >> '" + d.Root + "/setup.runs'; sleep 2");
+            var install = "@@OBSDECK install\\t" + setup + "\\t2.0.0\\n";
+            Deck.Script(Path.Combine(d.AppDir, "OBSDeck-Server.exe"), "printf '" + Ready + "1\\t1.0.0\\n" + install + install
+                + "'\nwhile read l; do echo \"command: $l\"; [ \"$l\" = quit ] && exit 0; done");
+            using (Running(d, false, "--autostart"))
+            {
+                Deck.Until(() => File.Exists(Path.Combine(d.Root, "setup.runs")));
+                Thread.Sleep(1000);
+                Assert.Equal("run\n", File.ReadAllText(Path.Combine(d.Root, "setup.runs")));
+                Assert.Equal(1, d.Count("설치 프로그램 실행"));
+            }
+        }
+
+        [Fact]
+        public void AfterAnUpdateABalloonSaysSoAndItsClickOpensTheConnectionPage()
+        {
+            using (var d = Running(new Deck(), false, "--updated"))
+            {
+                Deck.Until(() => d.App.Balloons == "OBS Deck updated to v1.0.0: You're now on the new version. Your settings were kept.");
+                Thread.Sleep(1000);
+                Assert.Equal("", d.Opened);
+                d.App.BalloonClick();
+                Deck.Until(() => d.Opened == "qr.html\n");
+            }
+        }
+
+        [Fact]
+        public void ManageInstallationRunsTheSetupOnceAndReportsAMissingOne()
+        {
+            using (var d = Running(new Deck(), false, "--autostart"))
+            {
+                var setup = Path.Combine(d.AppDir, "maintenance", "OBSDeck-Setup.exe");
+                Func<Process[]> running = () => Array.FindAll(Process.GetProcesses(), p =>
+                {
+                    try { return File.ReadAllText("/proc/" + p.Id + "/cmdline").Replace('\0', ' ').Contains(setup + " /MODIFY /LANG=english"); }
+                    catch (Exception) { return false; }
+                });
+                d.Get("modify");
+                Deck.Until(() => running().Length == 1);
+                d.Get("modify");
+                Deck.Until(() => d.Count("@@OBSDECK modify") == 2);
+                Thread.Sleep(1000);
+                Assert.Single(running());
+                Assert.Equal(1, d.Count("[launcher] 설치 관리 실행"));
+                running()[0].Kill();
+                Deck.Until(() => running().Length == 0);
+                Directory.Delete(Path.GetDirectoryName(setup), true);
+                d.Get("modify");
+                Deck.Until(() => d.App.Balloons == "Couldn't open Manage installation: The installation manager file wasn't found. Please reinstall OBS Deck.");
+            }
+        }
+
+        [Fact]
+        public void InstanceIniNamesTheInstanceItsDataFolderAndRunName()
+        {
+            const string ini = "Name=Second\nDataDir=mydata\nRunName=Deck two\n";
+            const string server = "echo \"run=$OBSDECK_RUN_NAME launcher=$OBSDECK_LAUNCHER exe=$OBSDECK_LAUNCHER_EXE data=$OBSDECK_DATA_DIR node=$NODE_OPTIONS cwd=$(pwd)\"\n"
+                + "printf '@@OBSDECK ready\\t1\\t1.0.0\\n'\nwhile read l; do [ \"$l\" = quit ] && exit 0; done";
+            using (var first = Running(new Deck(), true, "--autostart"))
+            {
+                var d = new Deck();
+                File.WriteAllText(Path.Combine(d.AppDir, "instance.ini"), ini);
+                Deck.Script(Path.Combine(d.AppDir, "OBSDeck-Server.exe"), server);
+                d.DataVariable = null;
+                Environment.SetEnvironmentVariable("NODE_OPTIONS", "--inspect");
+                using (d.Start(true, "--autostart"))
+                {
+                    var data = Path.Combine(d.AppDir, "mydata");
+                    var log = Path.Combine(data, "logs", "server.log");
+                    Deck.Until(() => File.Exists(log) && File.ReadAllText(log).Contains(Ready));
+                    Assert.Matches("run=Deck two launcher=1 exe=/.+\\.exe data=" + data + " node= cwd=" + data + "\r", File.ReadAllText(log));
+                    // Its own mutex and events: it runs beside the first, and --quit ends it alone.
+                    Assert.Equal(0, d.App.Main("--quit"));
+                    Assert.True(d.App.Ended(10000));
+                    Assert.False(first.App.Ended(0));
+                }
+                Environment.SetEnvironmentVariable("NODE_OPTIONS", null);
+            }
+            // OBSDECK_DATA_DIR wins over DataDir.
+            var e = new Deck();
+            File.WriteAllText(Path.Combine(e.AppDir, "instance.ini"), ini);
+            using (Running(e, false, "--autostart"))
+                Assert.False(Directory.Exists(Path.Combine(e.AppDir, "mydata")));
+        }
+
+        [Fact]
+        public void ALargeLogBecomesTheOldLog()
+        {
+            var d = new Deck();
+            var logs = Directory.CreateDirectory(Path.Combine(d.DataDir, "logs")).FullName;
+            File.WriteAllText(Path.Combine(logs, "server.old.log"), "older");
+            File.WriteAllText(Path.Combine(logs, "server.log"), new string('x', 2097153));
+            using (Running(d, false, "--autostart"))
+            {
+                Assert.Equal(2097153, new FileInfo(Path.Combine(logs, "server.old.log")).Length);
+                Assert.StartsWith(DateTime.Now.Year + "-", d.Log);
+            }
+        }
     }
 }
