@@ -27,7 +27,6 @@ namespace OBSDeck.Tests
         /// <summary>What OBSDECK_DATA_DIR is set to at Start; null leaves it unset.</summary>
         public string DataVariable;
         public Inside App;
-        AppDomain domain;
 
         public Deck(string env = "")
         {
@@ -61,7 +60,7 @@ namespace OBSDeck.Tests
         {
             Environment.SetEnvironmentVariable("OBSDECK_DATA_DIR", DataVariable);
             Environment.CurrentDirectory = Path.Combine(Root, "cwd");
-            domain = AppDomain.CreateDomain(Path.GetFileName(Root), null, new AppDomainSetup { ApplicationBase = AppDir });
+            var domain = AppDomain.CreateDomain(Path.GetFileName(Root), null, new AppDomainSetup { ApplicationBase = AppDir });
             App = (Inside)domain.CreateInstanceAndUnwrap(typeof(Inside).Assembly.FullName, typeof(Inside).FullName);
             App.Run(main, args);
             return this;
@@ -163,6 +162,7 @@ namespace OBSDeck.Tests
             else Main("--quit");
             Ended(10000);
         }
+
         public int ExitCode { get { return exitCode; } }
         public string Tooltip { get { return On(() => tray.Text); } }
         /// <summary>Whether the tray icon was still shown when the message loop ended.</summary>

@@ -313,7 +313,7 @@ namespace OBSDeck.Tests
             using (Running(d, false, "--autostart"))
             {
                 Assert.Equal(2097153, new FileInfo(Path.Combine(logs, "server.old.log")).Length);
-                Assert.StartsWith(DateTime.Now.Year + "-", d.Log);
+                Assert.True(new FileInfo(Path.Combine(logs, "server.log")).Length < 4096);
             }
         }
     }
