@@ -54,6 +54,9 @@ namespace OBSDeck.Tests
             Process.Start("chmod", "+x '" + path + "'").WaitForExit();
         }
 
+        /// <summary>Puts a script of its own in place of the server stand-in.</summary>
+        public void Server(string body) { Script(Path.Combine(AppDir, "OBSDeck-Server.exe"), body); }
+
         /// <summary>Starts the launcher on a UI thread: through Program's entry point, or, with
         /// main false, as Program joins it (a TrayApp run by Application.Run), so its menu can be used.</summary>
         public Deck Start(bool main, params string[] args)

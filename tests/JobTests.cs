@@ -12,6 +12,9 @@ namespace OBSDeck.Tests
     public class JobTests
     {
         const string Ready = "@@OBSDECK ready\t";
+        // A script server's ready line, and its loop that logs each command and ends on quit.
+        const string SayReady = "printf '" + Ready + "1\\t1.0.0\\n'\n";
+        const string TakeCommands = "while read l; do echo \"command: $l\"; [ \"$l\" = quit ] && exit 0; done";
 
         static Deck Running(Deck d, bool main = false, params string[] args)
         {
@@ -108,7 +111,7 @@ namespace OBSDeck.Tests
         public void ACrashingServerIsRestartedUntilItFailsThreeTimesQuickly()
         {
             var d = new Deck();
-            Deck.Script(Path.Combine(d.AppDir, "OBSDeck-Server.exe"), "echo crashing; exit 3");
+            d.Server("echo crashing; exit 3");
             using (d.Start(false, "--autostart"))
             {
                 Deck.Until(() => d.App.Balloons.Contains("The OBS Deck server keeps stopping: Check server.log"));
@@ -118,7 +121,7 @@ namespace OBSDeck.Tests
             }
             // A server that was ready before it exits is restarted each time.
             d = new Deck();
-            Deck.Script(Path.Combine(d.AppDir, "OBSDeck-Server.exe"), "printf '" + Ready + "1\\t1.0.0\\n'; exit 3");
+            d.Server(SayReady + "exit 3");
             using (d.Start(false, "--autostart"))
             {
                 Deck.Until(() => d.Count("[launcher] 서버 시작") == 4);
@@ -220,8 +223,7 @@ namespace OBSDeck.Tests
             d = new Deck();
             Deck.Script(setup = Path.Combine(d.Root, "setup.sh"), "echo run >> '" + d.Root + "/setup.runs'; sleep 2");
             var install = "@@OBSDECK install\\t" + setup + "\\t2.0.0\\n";
-            Deck.Script(Path.Combine(d.AppDir, "OBSDeck-Server.exe"), "printf '" + Ready + "1\\t1.0.0\\n" + install + install
-                + "'\nwhile read l; do echo \"command: $l\"; [ \"$l\" = quit ] && exit 0; done");
+            d.Server(SayReady + "printf '" + install + install + "'\n" + TakeCommands);
             using (Running(d, false, "--autostart"))
             {
                 Deck.Until(() => File.Exists(Path.Combine(d.Root, "setup.runs")));
@@ -275,12 +277,12 @@ namespace OBSDeck.Tests
         {
             const string ini = "Name=Second\nDataDir=mydata\nRunName=Deck two\n";
             const string server = "echo \"run=$OBSDECK_RUN_NAME launcher=$OBSDECK_LAUNCHER exe=$OBSDECK_LAUNCHER_EXE data=$OBSDECK_DATA_DIR node=$NODE_OPTIONS cwd=$(pwd)\"\n"
-                + "printf '@@OBSDECK ready\\t1\\t1.0.0\\n'\nwhile read l; do [ \"$l\" = quit ] && exit 0; done";
+                + SayReady + TakeCommands;
             using (var first = Running(new Deck(), true, "--autostart"))
             {
                 var d = new Deck();
                 File.WriteAllText(Path.Combine(d.AppDir, "instance.ini"), ini);
-                Deck.Script(Path.Combine(d.AppDir, "OBSDeck-Server.exe"), server);
+                d.Server(server);
                 d.DataVariable = null;
                 Environment.SetEnvironmentVariable("NODE_OPTIONS", "--inspect");
                 using (d.Start(true, "--autostart"))
