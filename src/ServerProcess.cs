@@ -98,7 +98,9 @@ namespace OBSDeck
             };
             try { p.Start(); }
             catch (Exception ex) { error = ex.Message; return false; }
-            // proc is set only after a successful start, so Running stays false on failure.
+            // proc is set only after a successful start, so Running stays false on failure; the
+            // previous run's process object is released then.
+            if (proc != null) proc.Dispose();
             proc = p;
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
@@ -198,6 +200,8 @@ namespace OBSDeck
         {
             // The server is stopped before the log closes so its exit line can still be written.
             Stop(3000);
+            if (proc != null) proc.Dispose();
+            proc = null;
             lock (logLock)
             {
                 if (log != null) log.Dispose();

@@ -180,7 +180,9 @@ namespace OBSDeck {
                     // Gives the server 4 seconds to exit after "quit" before it is killed.
                     if (!p.WaitForExit(4000)) p.Kill(); // 응답이 없으면 강제로 끝낸다
                 }
+                p.StandardInput.Close();
             } catch (Exception) { }
+            p.Dispose();
         }
 
         void Restart() {
@@ -201,6 +203,9 @@ namespace OBSDeck {
             try { p.WaitForExit(); } catch (Exception) { } // 리다이렉트된 출력이 다 모일 때까지
             int code = -1;
             try { code = p.ExitCode; } catch (Exception) { }
+            // The child's input pipe and process handle are released; Dispose leaves StandardInput open.
+            try { p.StandardInput.Close(); } catch (Exception) { }
+            p.Dispose();
             server = null;
             Log("[launcher] 서버 종료 (code " + code + ")");
 
