@@ -68,8 +68,8 @@ namespace OBSDeck
                 {
                     // Escaping quotes keeps the URL from closing the quoted --app argument.
                     string safeUrl = (url ?? "").Replace("\"", "%22");
-                    Process.Start(new System.Diagnostics.ProcessStartInfo(edge,
-                        "--app=\"" + safeUrl + "\" --window-size=" + width + "," + height + "")
+                    Process.Start(new ProcessStartInfo(edge,
+                        "--app=\"" + safeUrl + "\" --window-size=" + width + "," + height)
                         { UseShellExecute = false });
                     // Return only after a successful launch; any exception falls through to the
                     // default browser.
@@ -84,7 +84,7 @@ namespace OBSDeck
         {
             // Shell execute hands the URL to the registered default handler. Launch failures are
             // ignored.
-            try { Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }); }
+            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
             catch (Exception) { }
         }
 
@@ -104,8 +104,7 @@ namespace OBSDeck
                         {
                             // GetValue(null) reads the key's default value. The file is checked
                             // too, because the registration can point at a removed install.
-                            object v = app.GetValue(null);
-                            string path = v as string;
+                            string path = app.GetValue(null) as string;
                             if (!string.IsNullOrEmpty(path) && System.IO.File.Exists(path)) return path;
                         }
                     }
