@@ -390,8 +390,7 @@ namespace OBSDeck {
         }
 
         void UpdateTooltip() {
-            // Tooltip text longer than 63 characters is cut; a 70-character string keeps its first
-            // 63.
+            // Tooltip text longer than 63 characters is cut.
             tray.Text = portKnown ? Clip(Lang.F("tooltip", version, port), 63) : "OBS Deck"; // NotifyIcon.Text 는 63자까지
         }
 
