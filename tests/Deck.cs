@@ -143,6 +143,7 @@ namespace OBSDeck.Tests
                     trayVisible = tray.Visible;
                 }
             });
+            thread.IsBackground = true; // a launcher a failed test leaves in a message box doesn't keep the run alive
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             started.WaitOne(20000);

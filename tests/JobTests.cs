@@ -208,6 +208,7 @@ namespace OBSDeck.Tests
             using (Running(d, false, "--autostart"))
             {
                 // The installer file is missing.
+                Deck.Until(() => d.App.Menu.Contains("|Install new version (v2.0.0)|"));
                 d.App.Click("updateItem");
                 d.App.Answer(true);
                 Deck.Until(() => d.Count("command: install-cancelled") == 1);
@@ -264,8 +265,10 @@ namespace OBSDeck.Tests
                 Thread.Sleep(1000);
                 Assert.Single(running());
                 Assert.Equal(1, d.Count("[launcher] 설치 관리 실행"));
-                running()[0].Kill();
-                Deck.Until(() => running().Length == 0);
+                var wizard = running()[0];
+                wizard.Kill();
+                // Its /proc entry goes once Mono has reaped it, and only then does the launcher see it ended.
+                Deck.Until(() => !Directory.Exists("/proc/" + wizard.Id));
                 Directory.Delete(Path.GetDirectoryName(setup), true);
                 d.Get("modify");
                 Deck.Until(() => d.App.Balloons == "Couldn't open Manage installation: The installation manager file wasn't found. Please reinstall OBS Deck.");
